@@ -19,8 +19,8 @@ namespace PCFirmwareLoader
         const Byte SOH = 0x01;      //start of block indicator
         const Byte EOT = 0x04;      //end of block indicator
         const Byte DLE = 0x10;      //data stuffing indicator
-        const UInt16 PORT = 6234;   //socket to work on
-        const string IP = "10.7.7.7";
+        internal const UInt16 PORT = 6234;   //socket to work on
+        internal const string IP = "10.7.7.7";
 
         UdpClient client;
         public int LastError { get; set; }
