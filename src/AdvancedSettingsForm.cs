@@ -84,6 +84,10 @@ namespace PCFirmwareLoader
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                advanced.PropertyChanged -= adv_PropertyChanged;
+            }
             base.Dispose(disposing);
         }
 
@@ -114,7 +118,7 @@ namespace PCFirmwareLoader
             // nudSerial
             // 
             this.nudSerial.Location = new Point(91, 35);
-            this.nudSerial.Maximum = new decimal(new int[] { 0, 1, 0, 0 });
+            this.nudSerial.Maximum = new decimal(new int[] { -1, 0, 0, 0 });
             this.nudSerial.Name = "nudSerial";
             this.nudSerial.Size = new Size(120, 20);
             this.nudSerial.TabIndex = 1;
@@ -123,7 +127,7 @@ namespace PCFirmwareLoader
             // nudHardId
             // 
             this.nudHardId.Location = new Point(91, 61);
-            this.nudHardId.Maximum = new decimal(new int[] { 0, 1, 0, 0 });
+            this.nudHardId.Maximum = new decimal(new int[] { -1, 0, 0, 0 });
             this.nudHardId.Name = "nudHardId";
             this.nudHardId.Size = new Size(120, 20);
             this.nudHardId.TabIndex = 1;

@@ -91,7 +91,7 @@ namespace PCFirmwareLoader
         /// </summary>
         public void ToFile(string fname)
         {
-            using (FileStream binFile = File.OpenWrite(fname))
+            using (FileStream binFile = File.Create(fname))
             {
                 BinaryFormatter serializer = new BinaryFormatter();
 
@@ -103,12 +103,13 @@ namespace PCFirmwareLoader
         {
             // The resource name must match exactly. If it does not, the stream is null and
             // Deserialize throws.
-            Stream binFile = Assembly.GetExecutingAssembly().GetManifestResourceStream("PCFirmwareLoader.firmware.eff");
+            using (Stream binFile = Assembly.GetExecutingAssembly().GetManifestResourceStream("PCFirmwareLoader.firmware.eff"))
+            {
+                BinaryFormatter serializer = new BinaryFormatter();
+                serializer.Binder = new FirmwareDataBinder();
 
-            BinaryFormatter serializer = new BinaryFormatter();
-            serializer.Binder = new FirmwareDataBinder();
-
-            return (FirmwareData)serializer.Deserialize(binFile);
+                return (FirmwareData)serializer.Deserialize(binFile);
+            }
         }
 
         public static FirmwareData FromFile(string fname)

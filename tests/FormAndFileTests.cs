@@ -30,6 +30,13 @@ public class FormAndFileTests
         advanced.SerialNumber = 99;
         Assert.Equal(99m, ((NumericUpDown)form.Controls["nudSerial"]).Value);
 
+        NumericUpDown serial = (NumericUpDown)form.Controls["nudSerial"];
+        NumericUpDown hardId = (NumericUpDown)form.Controls["nudHardId"];
+        serial.Value = serial.Maximum;
+        hardId.Value = hardId.Maximum;
+        Assert.Equal(UInt32.MaxValue, advanced.SerialNumber);
+        Assert.Equal(UInt32.MaxValue, advanced.HardwareId);
+
         form.Close();
         Assert.False(advanced.ApplyAdvancedSettings);
     }
