@@ -261,10 +261,10 @@ namespace PCFirmwareLoader
 
                     break;
                 }
-                catch (SocketException scketEx)
+                catch (SocketException socketEx)
                 {
-                    LastError = scketEx.ErrorCode;
-                    LastErrorString = scketEx.Message;
+                    LastError = socketEx.ErrorCode;
+                    LastErrorString = socketEx.Message;
                 }
                 catch (ObjectDisposedException)
                 {
@@ -344,11 +344,11 @@ namespace PCFirmwareLoader
         /// </summary>
         public async Task ProgramFlash(MicrochipHexRecord hex)
         {
-            Byte[] t = new Byte[hex.record.Length + 1];
-            t[0] = 0x03;
-            Array.Copy(hex.record, 0, t, 1, hex.record.Length);
+            Byte[] req = new Byte[hex.record.Length + 1];
+            req[0] = 0x03;
+            Array.Copy(hex.record, 0, req, 1, hex.record.Length);
 
-            Byte[] rsp = await sendRecv(t);
+            Byte[] rsp = await sendRecv(req);
 
             if (rsp == null)
                 throw new Exception("No response from target ip address.");
@@ -396,11 +396,11 @@ namespace PCFirmwareLoader
 
         public async Task WriteFlashPage(FlashPageRecord page)
         {
-            Byte[] t = new Byte[page.record.Length + 1];
-            t[0] = 0x06;
-            Array.Copy(page.record, 0, t, 1, page.record.Length);
+            Byte[] req = new Byte[page.record.Length + 1];
+            req[0] = 0x06;
+            Array.Copy(page.record, 0, req, 1, page.record.Length);
 
-            Byte[] rsp = await sendRecv(t);
+            Byte[] rsp = await sendRecv(req);
 
             if (rsp == null)
                 throw new Exception("No response from target ip address.");
