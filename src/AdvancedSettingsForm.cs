@@ -26,8 +26,8 @@ namespace PCFirmwareLoader
         {
             this.advanced = adv;
             InitializeComponent();
-            nudHardId.Value = (decimal)advanced.HardwareId;
-            nudSerial.Value = (decimal)advanced.SerialNumber;
+            nudHardId.Value = advanced.HardwareId;
+            nudSerial.Value = advanced.SerialNumber;
             chkAuto.Checked = advanced.AutoResetAndIncrementSerialNumber;
             adv.PropertyChanged += adv_PropertyChanged;
         }
@@ -39,9 +39,9 @@ namespace PCFirmwareLoader
         void adv_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "SerialNumber")
-                nudSerial.Value = (decimal)advanced.SerialNumber;
+                nudSerial.Value = advanced.SerialNumber;
             else if (e.PropertyName == "HardwareId")
-                nudHardId.Value = (decimal)advanced.HardwareId;
+                nudHardId.Value = advanced.HardwareId;
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace PCFirmwareLoader
                 len--;
             }
 
-            return (UInt16)(crc & 0xFFFF);
+            return crc;
         }
 
         /// <summary>
@@ -137,14 +137,12 @@ namespace PCFirmwareLoader
         {
             client.Client.ReceiveTimeout = Timeout;
 
-            UdpReceiveResult result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 System.Net.IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 
                 return new UdpReceiveResult(client.Receive(ref ep), ep);
             });
-
-            return result;
         }
 
         /// <summary>
@@ -224,7 +222,7 @@ namespace PCFirmwareLoader
                 return null;
 
             UInt16 rxcrc = CalculateCrc(msgOut, len - 2);
-            UInt16 pktcrc = (UInt16)(((UInt16)msgOut[len - 1] << 8) | msgOut[len - 2]);
+            UInt16 pktcrc = (UInt16)((msgOut[len - 1] << 8) | msgOut[len - 2]);
 
             if (rxcrc != pktcrc)
                 return null;
@@ -293,7 +291,7 @@ namespace PCFirmwareLoader
             // All later requests go to this address.
             client.Connect(ip, PORT);
 
-            Byte[] req = { (byte)0x01 };
+            Byte[] req = { 0x01 };
 
             byte[] rsp = await sendRecv(req);
 
@@ -316,7 +314,7 @@ namespace PCFirmwareLoader
 
         public async Task EraseFlash()
         {
-            Byte[] req = { (byte)0x02 };
+            Byte[] req = { 0x02 };
 
             byte[] rsp = await sendRecv(req);
 
@@ -333,7 +331,7 @@ namespace PCFirmwareLoader
         /// </summary>
         public async Task SoftReset()
         {
-            Byte[] req = { (byte)0x09 };
+            Byte[] req = { 0x09 };
 
             await sendPacket(req);
         }
@@ -366,7 +364,7 @@ namespace PCFirmwareLoader
         {
             Byte[] req =
             {
-                (byte)4,
+                4,
                 (byte)(start >> 0),
                 (byte)(start >> 8),
                 (byte)(start >> 16),
