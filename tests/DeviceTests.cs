@@ -135,7 +135,7 @@ public class DeviceTests : IDisposable
         Exception none = await Assert.ThrowsAsync<Exception>(() => loader.Connect("127.0.0.1"));
         Assert.Equal("No response from target ip address.", none.Message);
 
-        using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6234)))
+        using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, Device.Port)))
         {
             Task answer = Task.Run(() =>
             {
